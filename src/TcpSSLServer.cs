@@ -1,0 +1,324 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+namespace TcpWorks;
+public class TcpConnectionRequestEventArgs : EventArgs
+{
+    public string Address { get; }
+    public int Port { get; }
+    public bool Accept { get; set; } = true;
+    public TcpConnectionRequestEventArgs(string address, int port)
+    {
+        Address = address;
+        Port = port;
+    }
+}
+public class TcpServerConnectionEventArgs : EventArgs
+{
+    public string ConnectionId { get; }
+    public int StatusCode { get; }
+    public string Description { get; }
+    public TcpServerConnectionEventArgs(string connectionId, int statusCode = 0, string description = "OK")
+    {
+        ConnectionId = connectionId;
+        StatusCode = statusCode;
+        Description = description;
+    }
+}
+public class TcpServerDataEventArgs : EventArgs
+{
+    public string ConnectionId { get; }
+    public byte[] Data { get; }
+    public string Text => System.Text.Encoding.UTF8.GetString(Data);
+    public bool EOL { get; }
+    public TcpServerDataEventArgs(string connectionId, byte[] data, bool eol = true)
+    {
+        ConnectionId = connectionId;
+        Data = data;
+        EOL = eol;
+    }
+}
+public class TcpServerErrorEventArgs : EventArgs
+{
+    public string ConnectionId { get; }
+    public int ErrorCode { get; }
+    public string Description { get; }
+    public TcpServerErrorEventArgs(string connectionId, int errorCode, string description)
+    {
+        ConnectionId = connectionId;
+        ErrorCode = errorCode;
+        Description = description;
+    }
+}
+/// <summary>
+/// Accept starts true only when there were no policy errors; a handler can override it.
+/// </summary>
+public class TcpSSLClientAuthEventArgs : EventArgs
+{
+    public string ConnectionId { get; }
+    public X509Certificate Certificate { get; }
+    public string CertSubject { get; }
+    public string CertIssuer { get; }
+    public string Status { get; }
+    public bool Accept { get; set; }
+    public TcpSSLClientAuthEventArgs(string connectionId, X509Certificate certificate, SslPolicyErrors errors)
+    {
+        ConnectionId = connectionId;
+        Certificate = certificate;
+        CertSubject = certificate?.Subject ?? string.Empty;
+        CertIssuer = certificate?.Issuer ?? string.Empty;
+        Status = errors == SslPolicyErrors.None ? "OK" : errors.ToString();
+        Accept = errors == SslPolicyErrors.None;
+    }
+}
+public class TcpServerReadyToSendEventArgs : EventArgs
+{
+    public string ConnectionId { get; }
+    public TcpServerReadyToSendEventArgs(string connectionId)
+    {
+        ConnectionId = connectionId;
+    }
+}
+/// <summary>
+/// Represents a single inbound TCP connection managed by TcpServer.
+/// </summary>
+public class TcpConnection : IDisposable
+{
+    private readonly TcpClient _client;
+    private Stream? _stream;
+    private SslStream? _sslStream;
+    private CancellationTokenSource? _readCts;
+    private bool _disposed;
+    private readonly StringBuilder _lineBuffer = new();
+    private int _recordLength;
+    private bool _acceptData = true;
+    /// <summary>
+    /// ISO-8859-1 maps each character to one byte; it is used only by TextToSend, while received
+    /// lines are decoded as UTF-8.
+    /// </summary>
+    private System.Text.Encoding _encoding = System.Text.Encoding.GetEncoding("ISO-8859-1");
+    /// <summary>Server-assigned connection identifier.</summary>
+    public string ConnectionId { get; }
+    /// <summary>Remote endpoint address.</summary>
+    public string RemoteHost { get; }
+    /// <summary>Remote endpoint port.</summary>
+    public int RemotePort { get; }
+    /// <summary>True if still connected.</summary>
+    public bool Connected => _client?.Connected == true;
+    /// <summary>True if TLS has been activated on this connection.</summary>
+    public bool SSLEnabled => _sslStream is not null;
+    /// <summary>When true, receive single lines (terminated by CrLf).</summary>
+    public bool SingleLineMode { get; set; }
+    /// <summary>Maximum size of _lineBuffer in characters. Default 2048. Data exceeding this limit is flushed as a partial record.</summary>
+    public int MaxLineLength { get; set; } = 2048;
+    /// <summary>EOL sequence to detect in line-mode. Default CrLf ("\r\n"). Set to empty string to disable line-mode and receive raw bytes directly.</summary>
+    public string EOL { get; set; } = "\r\n";
+    /// <summary>
+    /// Controls whether incoming data is accepted and buffered.
+    /// Set to false using PauseData to stop the receive loop from buffering while maintaining
+    /// the connection. Set back to true with ProcessData to resume. Default is true.
+    /// </summary>
+    public bool AcceptData => _acceptData;
+    /// <summary>
+    /// Fixed record length in bytes for binary protocol mode. Set to 0 (default) to use
+    /// line-based or raw reading instead. When non-zero, incoming data is buffered and
+    /// delivered as records of exactly RecordLength bytes.
+    /// </summary>
+    public int RecordLength => _recordLength;
+    /// <summary>Data to send.</summary>
+    public byte[]? DataToSend { get; set; }
+
+    /// <summary>Convenience setter: encodes text as bytes and sets DataToSend.</summary>
+    public string TextToSend { set => DataToSend = _encoding.GetBytes(value); }
+    /// <summary>Bytes sent by the last send.</summary>
+    public int BytesSent { get; internal set; }
+    /// <summary>When the connection was accepted.</summary>
+    public DateTime ConnectedTime { get; }
+    /// <summary>Last read or write activity.</summary>
+    public DateTime LastActivityTime { get; internal set; }
+    /// <summary>Per-connection timeout.</summary>
+    public int Timeout { get; set; }
+    // Data callbacks set by TcpServer
+    internal Action<string, byte[], bool>? OnDataReceived;
+    internal Action<string, int, string>? OnDisconnected;
+    internal Action<string, int, string>? OnError;
+    internal TcpConnection(TcpClient client, string connectionId)
+    {
+        _client = client;
+        _stream = client.GetStream();
+        ConnectionId = connectionId;
+        ConnectedTime = DateTime.UtcNow;
+        LastActivityTime = DateTime.UtcNow;
+        var remote = client.Client.RemoteEndPoint as IPEndPoint;
+        RemoteHost = remote?.Address.ToString() ?? string.Empty;
+        RemotePort = remote?.Port ?? 0;
+    }
+    internal async Task StartSslAsync(X509Certificate2 serverCert, bool authenticateClients, Func<X509Certificate?, X509Chain?, SslPolicyErrors, bool>? clientCertValidator)
+    {
+        // With authenticateClients off, every client certificate is accepted; with it on and no
+        // validator given, only an error-free chain passes.
+        _sslStream = new SslStream(_stream!, false, (_, cert, chain, errors) =>
+        {
+            if (!authenticateClients) return true;
+            return clientCertValidator?.Invoke(cert, chain, errors) ?? (errors == SslPolicyErrors.None);
+        });
+        await _sslStream.AuthenticateAsServerAsync(
+            serverCert,
+            clientCertificateRequired: authenticateClients,
+            enabledSslProtocols: TcpSettings.MinimumTlsVersion,
+            checkCertificateRevocation: false);
+        // The stream is swapped only after the handshake succeeds, so reads and sends before that
+        // would use the plain stream.
+        _stream = _sslStream;
+    }
+    internal void StartReading()
+    {
+        _readCts = new CancellationTokenSource();
+        // Runs without being awaited; faults are reported through OnError and OnDisconnected.
+        _ = ReadLoopAsync(_readCts.Token);
+    }
+    private async Task ReadLoopAsync(CancellationToken ct)
+    {
+        var buffer = new byte[TcpSettings.DefaultBufferSize];
+        var recordBuffer = new List<byte>();
+
+        try
+        {
+            while (!ct.IsCancellationRequested && Connected)
+            {
+                int bytesRead;
+                try
+                {
+                    bytesRead = await _stream!.ReadAsync(buffer, 0, buffer.Length, ct);
+                }
+                catch (OperationCanceledException) { break; }
+                catch (IOException) { break; }
+
+                if (bytesRead == 0) break; // Remote closed connection
+
+                LastActivityTime = DateTime.UtcNow;
+
+                // While paused, the bytes are still read off the socket and dropped, not held for
+                // later.
+                if (_acceptData)
+                {
+                    var data = new byte[bytesRead];
+                    Array.Copy(buffer, data, bytesRead);
+
+                    // Record mode takes priority over line mode; a partial record stays in
+                    // recordBuffer until more bytes arrive. With RecordLength 4 and 10 bytes read,
+                    // two records go out and 2 bytes wait.
+                    if (_recordLength > 0)
+                    {
+                        recordBuffer.AddRange(data);
+                        while (recordBuffer.Count >= _recordLength)
+                        {
+                            var record = recordBuffer.Take(_recordLength).ToArray();
+                            recordBuffer.RemoveRange(0, _recordLength);
+                            OnDataReceived?.Invoke(ConnectionId, record, true);
+                        }
+                    }
+                    else if (SingleLineMode || !string.IsNullOrEmpty(EOL))
+                    {
+                        ProcessLineData(data);
+                    }
+                    else
+                    {
+                        OnDataReceived?.Invoke(ConnectionId, data, true);
+                    }
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            OnError?.Invoke(ConnectionId, 5, $"Read error: {ex.Message}");
+        }
+        finally
+        {
+            // A cancel from Disconnect suppresses OnDisconnected, so only a remote close, read
+            // failure or error raises it.
+            if (!ct.IsCancellationRequested)
+                OnDisconnected?.Invoke(ConnectionId, 0, "OK");
+        }
+    }
+    private void ProcessLineData(byte[] data)
+    {
+        // Each chunk is decoded on its own, so a multi-byte UTF-8 character split across two reads
+        // turns into replacement characters.
+        var text = System.Text.Encoding.UTF8.GetString(data);
+        _lineBuffer.Append(text);
+
+        // Flush buffer as partial record if it has grown beyond MaxLineLength
+        if (_lineBuffer.Length > MaxLineLength && !string.IsNullOrEmpty(EOL))
+        {
+            var partial = _lineBuffer.ToString();
+            _lineBuffer.Clear();
+            OnDataReceived?.Invoke(ConnectionId, System.Text.Encoding.UTF8.GetBytes(partial), false);
+            return;
+        }
+
+        // In SingleLineMode, lines always end with CrLf
+        var firstEol = SingleLineMode ? "\r\n" : EOL;
+        var contents = _lineBuffer.ToString();
+        while (!string.IsNullOrEmpty(firstEol))
+        {
+            var idx = contents.IndexOf(firstEol, StringComparison.Ordinal);
+            if (idx < 0) break;
+            var line = contents.Substring(0, idx);
+            // Consumes each line and its terminator; what is left after the last terminator is
+            // kept for the next read.
+            contents = contents.Substring(idx + firstEol.Length);
+            OnDataReceived?.Invoke(ConnectionId, System.Text.Encoding.UTF8.GetBytes(line), true);
+        }
+        _lineBuffer.Clear();
+        _lineBuffer.Append(contents);
+    }
+    /// <summary>Send data to this connection.</summary>
+    public async Task SendAsync(byte[] data)
+    {
+        await _stream!.WriteAsync(data, 0, data.Length);
+        await _stream.FlushAsync();
+        // Records only the latest send, not a running total.
+        BytesSent = data.Length;
+        LastActivityTime = DateTime.UtcNow;
+    }
+    /// <summary>Pause receiving from this connection.</summary>
+    public void PauseData() => _acceptData = false;
+    /// <summary>Resume receiving from this connection.</summary>
+    public void ProcessData() => _acceptData = true;
+    /// <summary>Change the protocol record length for this connection at runtime.</summary>
+    public void ChangeRecordLength(int length) => _recordLength = length;
+    /// <summary>Disconnect this connection.</summary>
+    public void Disconnect()
+    {
+        // Cancels first, so the read loop ends without raising OnDisconnected.
+        _readCts?.Cancel();
+        Dispose();
+    }
+    public void Dispose()
+    {
+        if (_disposed) return;
+        // Errors while closing are swallowed so that Dispose always completes and marks the
+        // connection disposed.
+        try
+        {
+            _readCts?.Cancel();
+            _sslStream?.Dispose();
+            _stream?.Dispose();
+            _client?.Close();
+        }
+        catch { }
+        _disposed = true;
+    }
+}
