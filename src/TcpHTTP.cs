@@ -10,6 +10,116 @@ using System.ComponentModel;
 namespace TcpWorks
 {
     /// <summary>
+    /// Event args for connect and disconnect events
+    /// </summary>
+    public class HttpConnectedEventArgs : EventArgs
+    {
+        public int StatusCode { get; }
+        public string Description { get; }
+        public HttpConnectedEventArgs(int statusCode, string description)
+        {
+            StatusCode = statusCode;
+            Description = description;
+        }
+    }
+
+    /// <summary>
+    /// Event args for each response header
+    /// </summary>
+    public class HttpHeaderEventArgs : EventArgs
+    {
+        public string Field { get; }
+        public string Value { get; }
+        public HttpHeaderEventArgs(string field, string value)
+        {
+            Field = field;
+            Value = value;
+        }
+    }
+
+    /// <summary>
+    /// Event args for the response status line
+    /// </summary>
+    public class HttpStatusEventArgs : EventArgs
+    {
+        public int StatusCode { get; }
+        public string StatusLine { get; }
+        public HttpStatusEventArgs(int statusCode, string statusLine)
+        {
+            StatusCode = statusCode;
+            StatusLine = statusLine;
+        }
+    }
+
+    /// <summary>
+    /// Which side of the exchange a transfer belongs to
+    /// </summary>
+    public enum HttpTransferStates { htRequest = 0, htResponse = 1 }
+
+    /// <summary>
+    /// Event args for the start and end of a transfer
+    /// </summary>
+    public class HttpTransferStateEventArgs : EventArgs
+    {
+        public HttpTransferStates Direction { get; }
+        public HttpTransferStateEventArgs(HttpTransferStates direction)
+        {
+            Direction = direction;
+        }
+    }
+
+    /// <summary>
+    /// Event args for each block of data transferred
+    /// </summary>
+    public class HttpTransferEventArgs : EventArgs
+    {
+        public int Direction { get; }
+        public long BytesTransferred { get; }
+        /// <summary>-1 when the response gives no Content-Length</summary>
+        public long ContentLength { get; }
+        public byte[] Data { get; }
+        public HttpTransferEventArgs(int direction, long bytesTransferred, long contentLength, byte[] data)
+        {
+            Direction = direction;
+            BytesTransferred = bytesTransferred;
+            ContentLength = contentLength;
+            Data = data;
+        }
+    }
+
+    /// <summary>
+    /// Event args for each cookie the server sets
+    /// </summary>
+    public class HttpSetCookieEventArgs : EventArgs
+    {
+        public string Name { get; }
+        public string Value { get; }
+        public string Domain { get; }
+        public string Path { get; }
+        public DateTime Expires { get; }
+        public HttpSetCookieEventArgs(string name, string value, string domain, string path, DateTime expires)
+        {
+            Name = name;
+            Value = value;
+            Domain = domain;
+            Path = path;
+            Expires = expires;
+        }
+    }
+
+    /// <summary>
+    /// Event args for a redirect response that was not followed
+    /// </summary>
+    public class HttpRedirectEventArgs : EventArgs
+    {
+        public string Location { get; }
+        public HttpRedirectEventArgs(string location)
+        {
+            Location = location;
+        }
+    }
+
+    /// <summary>
     /// HTTP client component using HttpWebRequest (.NET 4.8)
     /// </summary>
     [ToolboxItem(true)]

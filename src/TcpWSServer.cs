@@ -14,6 +14,94 @@ using System.Threading.Tasks;
 
 namespace TcpWorks
 {
+    /// <summary>
+    /// Event args for a client's upgrade request; a handler may refuse it by setting StatusCode
+    /// to anything but 101, or choose a sub-protocol by setting SubProtocols.
+    /// </summary>
+    public class WSOpenRequestEventArgs : EventArgs
+    {
+        public string ConnectionId { get; }
+        public string RequestURI { get; }
+        public string Host { get; }
+        public string Origin { get; }
+        /// <summary>The protocols the client offers; on return, the one sent back to it</summary>
+        public string SubProtocols { get; set; }
+        /// <summary>The whole HTTP request as received</summary>
+        public string Request { get; }
+        public int StatusCode { get; set; } = 101;
+        /// <summary>Extra header lines for the response, joined by CRLF, without a final CRLF</summary>
+        public string ResponseHeaders { get; set; } = string.Empty;
+        public WSOpenRequestEventArgs(string connectionId, string requestURI, string host, string origin,
+            string subProtocols, string request)
+        {
+            ConnectionId = connectionId;
+            RequestURI = requestURI;
+            Host = host;
+            Origin = origin;
+            SubProtocols = subProtocols;
+            Request = request;
+        }
+    }
+
+    public class WSConnectedEventArgs : EventArgs
+    {
+        public string ConnectionId { get; }
+        public WSConnectedEventArgs(string connectionId)
+        {
+            ConnectionId = connectionId;
+        }
+    }
+
+    /// <summary>
+    /// Event args for one received data frame; EOM is false on all but the last frame of a
+    /// fragmented message.
+    /// </summary>
+    public class WSDataEventArgs : EventArgs
+    {
+        public string ConnectionId { get; }
+        public WSDataFormat DataFormat { get; }
+        public byte[] Data { get; }
+        public string Text => Encoding.UTF8.GetString(Data);
+        public bool EOM { get; }
+        public WSDataEventArgs(string connectionId, WSDataFormat dataFormat, byte[] data, bool eom)
+        {
+            ConnectionId = connectionId;
+            DataFormat = dataFormat;
+            Data = data;
+            EOM = eom;
+        }
+    }
+
+    public class WSDisconnectedEventArgs : EventArgs
+    {
+        public string ConnectionId { get; }
+        /// <summary>The close code; 1006 when the socket dropped without a close frame</summary>
+        public int StatusCode { get; }
+        public string Description { get; }
+        public WSDisconnectedEventArgs(string connectionId, int statusCode, string description)
+        {
+            ConnectionId = connectionId;
+            StatusCode = statusCode;
+            Description = description;
+        }
+    }
+
+    /// <summary>
+    /// IsResponse is true for a pong from the client and false for a ping it sent.
+    /// </summary>
+    public class WSPingEventArgs : EventArgs
+    {
+        public string ConnectionId { get; }
+        public byte[] Payload { get; }
+        public bool IsResponse { get; }
+        public WSPingEventArgs(string connectionId, byte[] payload, bool isResponse)
+        {
+            ConnectionId = connectionId;
+            Payload = payload;
+            IsResponse = isResponse;
+        }
+    }
+
     [ToolboxItem(true)]
     [DesignerCategory("Component")]
     public class TcpWSServer : Component, ITcpComponent
@@ -464,7 +552,7 @@ namespace TcpWorks
 
             if (!string.IsNullOrEmpty(openArgs.ResponseHeaders))
             {
-                response.Append(openArgs.ResponseHeaders);
+                response.Append(openArgs.ResponseHeaders).Append("\r\n");
             }
 
             response.Append("\r\n");

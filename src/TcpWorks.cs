@@ -1,4 +1,5 @@
 using System;
+using System.Security.Authentication;
 
 namespace TcpWorks
 {
@@ -34,6 +35,33 @@ namespace TcpWorks
 		/// Resets the component to its initial state
 		/// </summary>
 		void Reset();
+	}
+
+	/// <summary>
+	/// Settings shared by all TcpWorks components
+	/// </summary>
+	public static class TcpSettings
+	{
+		/// <summary>
+		/// Context that components post their events to; when null, each component uses the
+		/// context current at its construction.
+		/// </summary>
+		public static System.Threading.SynchronizationContext? SynchronizationContext { get; set; }
+
+		/// <summary>
+		/// When true, events are posted to the captured context; when false, they are raised inline.
+		/// </summary>
+		public static bool MarshalEventsToUIThread { get; set; } = true;
+
+		/// <summary>
+		/// Size in bytes of the buffers that components read into
+		/// </summary>
+		public static int DefaultBufferSize { get; set; } = 8192;
+
+		/// <summary>
+		/// Protocols enabled for TLS server handshakes
+		/// </summary>
+		public static SslProtocols MinimumTlsVersion { get; set; } = SslProtocols.Tls12;
 	}
 
 	/// <summary>
