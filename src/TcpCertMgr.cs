@@ -4,6 +4,14 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Threading;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 namespace TcpWorks;
 /// <summary>
 /// Carries a numeric code and text so a listener can react without parsing the message; Exception
@@ -481,15 +489,47 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         ExportCertificate(fileName);
     }
     /// <summary>
-    /// Always ends with error 151 on this framework and never creates a certificate.
+    /// Creates a self-signed certificate for the distinguished name subject (such as "CN=host")
+    /// with an RSA key of CertKeyLength bits, valid from now for CertValidityDays days, and selects
+    /// it as Cert with its private key, exportable. It is not added to any store.
     /// </summary>
     public void CreateCertificate(string subject, int serialNumber = 1)
     {
         ThrowIfDisposed();
-        SetError(151, "CreateCertificate is only supported on .NET 5+", null);
+        try
+        {
+            // The framework's CertificateRequest is missing on Mono, so BouncyCastle builds the
+            // certificate and hands it over as a PKCS#12 blob.
+            var random = new SecureRandom();
+            var keyGenerator = new RsaKeyPairGenerator();
+            keyGenerator.Init(new KeyGenerationParameters(random, CertKeyLength));
+            var keyPair = keyGenerator.GenerateKeyPair();
+
+            var name = new X509Name(subject);
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(BigInteger.ValueOf(serialNumber));
+            generator.SetIssuerDN(name);
+            generator.SetSubjectDN(name);
+            generator.SetNotBefore(DateTime.UtcNow);
+            generator.SetNotAfter(DateTime.UtcNow.AddDays(CertValidityDays));
+            generator.SetPublicKey(keyPair.Public);
+            var certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keyPair.Private, random));
+
+            var pkcs12 = new Pkcs12StoreBuilder().Build();
+            pkcs12.SetKeyEntry("cert", new AsymmetricKeyEntry(keyPair.Private), new[] { new X509CertificateEntry(certificate) });
+            using var blob = new System.IO.MemoryStream();
+            pkcs12.Save(blob, "TcpWorks".ToCharArray(), random);
+
+            Cert = new X509Certificate2(blob.ToArray(), "TcpWorks",
+                X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+        }
+        catch (Exception ex)
+        {
+            SetError(151, $"Failed to create certificate: {ex.Message}", ex);
+        }
     }
     /// <summary>
-    /// Stores validityDays in CertValidityDays even though creation then fails with error 151.
+    /// Stores validityDays in CertValidityDays, then creates the certificate with serial number 1.
     /// </summary>
     public void GenerateCertificate(string subject, int validityDays = 365)
     {

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 // TcpSettings is static, so tests that change it must not run beside others.
@@ -18,6 +21,26 @@ static class TestUtil
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
+    }
+
+    private static readonly Lazy<X509Certificate2> _certificate = new(() =>
+    {
+        // Not disposed: TcpCertMgr.Dispose disposes its Cert too.
+        var mgr = new TcpCertMgr { CertKeyLength = 1024 };
+        mgr.CreateCertificate("CN=localhost");
+        return mgr.Cert!;
+    });
+
+    /// <summary>A self-signed certificate with its key, made once by TcpCertMgr for the TLS tests.</summary>
+    public static X509Certificate2 Certificate => _certificate.Value;
+
+    /// <summary>A TLS client over the stream that accepts any server certificate.</summary>
+    public static SslStream TlsClient(System.IO.Stream stream, X509Certificate2? clientCert = null)
+    {
+        var ssl = new SslStream(stream, false, (s, c, ch, e) => true);
+        ssl.AuthenticateAsClient("localhost", clientCert == null ? null : new X509CertificateCollection { clientCert },
+            System.Security.Authentication.SslProtocols.Tls12, false);
+        return ssl;
     }
 }
 

@@ -152,6 +152,23 @@ public class WSServerTests : IDisposable
     }
 
     [Fact]
+    public void Wss_HandshakeAndMessageOverTls()
+    {
+        _server.UseSSL = true;
+        _server.SSLCert = TestUtil.Certificate;
+        _server.OnDataIn += (s, e) => _server.SendText(e.ConnectionId, "echo:" + e.Text);
+        _server.StartListening();
+        using var client = new WsClient(_server.LocalPort);
+        client.Stream = TestUtil.TlsClient(client.Stream);
+        Assert.StartsWith("HTTP/1.1 101", client.Handshake());
+        _connected.Take();
+
+        client.Send(1, "secure");
+        Assert.Equal("secure", _data.Take().Text);
+        Assert.Equal("echo:secure", Encoding.UTF8.GetString(client.Receive().Payload));
+    }
+
+    [Fact]
     public void Ping_AndPong_BothWays()
     {
         var (client, id) = Open();
