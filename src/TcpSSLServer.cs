@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -319,6 +320,304 @@ public class TcpConnection : IDisposable
             _client?.Close();
         }
         catch { }
+        _disposed = true;
+    }
+}
+/// <summary>
+/// TCP server with optional TLS; each accepted client becomes a TcpConnection.
+/// </summary>
+[ToolboxItem(true)]
+[DesignerCategory("Component")]
+public class TcpSSLServer : Component, ITcpComponent
+{
+    public int LocalPort { get; set; }
+    public string LocalHost { get; set; } = string.Empty;
+    public int ConnectionBacklog { get; set; } = 100;
+    public int MaxConnections { get; set; } = 1000;
+    public bool UseSSL { get; set; }
+    public X509Certificate2? SSLCert { get; set; }
+    /// <summary>When true, clients must present a certificate, checked by OnSSLClientAuthentication.</summary>
+    public bool SSLAuthenticateClients { get; set; }
+    public int LastErrorCode { get; private set; }
+    public string LastError { get; private set; } = string.Empty;
+    public bool Listening => _listener != null;
+    public IReadOnlyDictionary<string, TcpConnection> Connections => _connections;
+    public int ConnectionCount => _connections.Count;
+
+    public event EventHandler<TcpErrorEventArgs>? OnError;
+    public event EventHandler<TcpConnectionRequestEventArgs>? OnConnectionRequest;
+    public event EventHandler<TcpServerConnectionEventArgs>? OnConnected;
+    public event EventHandler<TcpServerDataEventArgs>? OnDataIn;
+    public event EventHandler<TcpServerConnectionEventArgs>? OnDisconnected;
+    /// <summary>Raised for errors on one connection, including a failed TLS handshake.</summary>
+    public event EventHandler<TcpServerErrorEventArgs>? OnConnectionError;
+    public event EventHandler<TcpSSLClientAuthEventArgs>? OnSSLClientAuthentication;
+    public event EventHandler<TcpServerReadyToSendEventArgs>? OnReadyToSend;
+
+    private TcpListener? _listener;
+    private CancellationTokenSource? _acceptCts;
+    private readonly ConcurrentDictionary<string, TcpConnection> _connections = new();
+    private readonly Dictionary<string, string> _configSettings = new(StringComparer.OrdinalIgnoreCase);
+    private readonly SynchronizationContext? _syncContext;
+    private bool _disposed;
+
+    public TcpSSLServer()
+    {
+        _syncContext = TcpSettings.SynchronizationContext ?? SynchronizationContext.Current;
+    }
+
+    public string Config(string setting, string value)
+    {
+        if (string.IsNullOrEmpty(value))
+        {
+            return _configSettings.TryGetValue(setting, out var cv) ? cv : string.Empty;
+        }
+
+        _configSettings[setting] = value;
+
+        switch (setting.ToUpperInvariant())
+        {
+            case "MAXCONNECTIONS":
+                if (int.TryParse(value, out int mc)) MaxConnections = mc;
+                break;
+            case "CONNECTIONBACKLOG":
+                if (int.TryParse(value, out int cb)) ConnectionBacklog = cb;
+                break;
+        }
+
+        return value;
+    }
+
+    public void Reset()
+    {
+        Shutdown();
+        LocalHost = string.Empty;
+        LocalPort = 0;
+        ConnectionBacklog = 100;
+        MaxConnections = 1000;
+        UseSSL = false;
+        SSLCert = null;
+        SSLAuthenticateClients = false;
+        LastErrorCode = 0;
+        LastError = string.Empty;
+        _configSettings.Clear();
+    }
+
+    public void StartListening()
+    {
+        ThrowIfDisposed();
+
+        if (_listener != null) {
+            throw new InvalidOperationException("Already listening.");
+        }
+
+        if (LocalPort <= 0) {
+            throw new InvalidOperationException("LocalPort must be set.");
+        }
+
+        if (UseSSL && SSLCert == null) {
+            throw new InvalidOperationException("SSLCert must be set when UseSSL is true.");
+        }
+
+        var localAddr = string.IsNullOrEmpty(LocalHost)
+            ? IPAddress.Any
+            : IPAddress.Parse(LocalHost);
+
+        _listener = new TcpListener(localAddr, LocalPort);
+        _listener.Start(ConnectionBacklog);
+
+        _acceptCts = new CancellationTokenSource();
+        _ = AcceptLoopAsync(_acceptCts.Token);
+    }
+
+    public void StopListening()
+    {
+        _acceptCts?.Cancel();
+        _listener?.Stop();
+        _listener = null;
+    }
+
+    public void Shutdown()
+    {
+        StopListening();
+
+        foreach (var conn in _connections.Values.ToArray())
+        {
+            conn.Disconnect();
+        }
+
+        _connections.Clear();
+    }
+
+    public void Disconnect(string connectionId)
+    {
+        // Removal first, so the read loop's end and a second call raise nothing more.
+        if (!_connections.TryRemove(connectionId, out var conn))
+        {
+            throw new InvalidOperationException($"Connection {connectionId} not found.");
+        }
+
+        conn.Disconnect();
+        FireEvent(OnDisconnected, new TcpServerConnectionEventArgs(connectionId));
+    }
+
+    public async Task SendAsync(string connectionId, byte[] data)
+    {
+        await GetConnectionOrThrow(connectionId).SendAsync(data);
+    }
+
+    public void Send(string connectionId, byte[] data)
+    {
+        SendAsync(connectionId, data).GetAwaiter().GetResult();
+    }
+
+    public async Task SendTextAsync(string connectionId, string text)
+    {
+        var conn = GetConnectionOrThrow(connectionId);
+        conn.TextToSend = text;
+        await conn.SendAsync(conn.DataToSend!);
+    }
+
+    public void SendText(string connectionId, string text)
+    {
+        SendTextAsync(connectionId, text).GetAwaiter().GetResult();
+    }
+
+    private TcpConnection GetConnectionOrThrow(string connectionId)
+    {
+        if (!_connections.TryGetValue(connectionId, out var conn))
+        {
+            throw new InvalidOperationException($"Connection {connectionId} not found.");
+        }
+
+        return conn;
+    }
+
+    private async Task AcceptLoopAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested && _listener != null)
+        {
+            try
+            {
+                var client = await _listener.AcceptTcpClientAsync();
+                _ = HandleClientAsync(client);
+            }
+            catch (ObjectDisposedException)
+            {
+                break; // Listener stopped
+            }
+            catch (SocketException) when (ct.IsCancellationRequested)
+            {
+                break; // Graceful shutdown
+            }
+            catch (Exception ex)
+            {
+                SetError(TcpErrorCodes.SocketError, $"Accept error: {ex.Message}", ex);
+            }
+        }
+    }
+
+    private async Task HandleClientAsync(TcpClient client)
+    {
+        var remote = (IPEndPoint)client.Client.RemoteEndPoint;
+        var request = new TcpConnectionRequestEventArgs(remote.Address.ToString(), remote.Port);
+        FireEvent(OnConnectionRequest, request);
+
+        // The handler's answer is read at once, so it counts only when events are raised inline.
+        if (!request.Accept || (MaxConnections > 0 && _connections.Count >= MaxConnections))
+        {
+            client.Close();
+            return;
+        }
+
+        string connectionId = Guid.NewGuid().ToString();
+        var connection = new TcpConnection(client, connectionId);
+
+        if (UseSSL && SSLCert != null)
+        {
+            try
+            {
+                await connection.StartSslAsync(SSLCert, SSLAuthenticateClients, (cert, chain, errors) =>
+                {
+                    var auth = new TcpSSLClientAuthEventArgs(connectionId, cert!, errors);
+                    FireEvent(OnSSLClientAuthentication, auth);
+                    return auth.Accept;
+                });
+            }
+            catch (Exception ex)
+            {
+                FireEvent(OnConnectionError, new TcpServerErrorEventArgs(connectionId,
+                    TcpErrorCodes.SSLHandshakeFailed, $"TLS handshake failed: {ex.Message}"));
+                connection.Dispose();
+                return;
+            }
+        }
+
+        connection.OnDataReceived = (id, data, eol) =>
+        {
+            FireEvent(OnDataIn, new TcpServerDataEventArgs(id, data, eol));
+        };
+
+        connection.OnDisconnected = (id, code, desc) =>
+        {
+            if (_connections.TryRemove(id, out _))
+                FireEvent(OnDisconnected, new TcpServerConnectionEventArgs(id, code, desc));
+        };
+
+        connection.OnError = (id, code, msg) =>
+        {
+            FireEvent(OnConnectionError, new TcpServerErrorEventArgs(id, code, msg));
+        };
+
+        _connections[connectionId] = connection;
+
+        // Raised before reading starts, so a handler can set the connection's EOL, SingleLineMode
+        // or record length for the first data.
+        FireEvent(OnConnected, new TcpServerConnectionEventArgs(connectionId));
+        FireEvent(OnReadyToSend, new TcpServerReadyToSendEventArgs(connectionId));
+
+        connection.StartReading();
+    }
+
+    private void SetError(int code, string message, Exception? ex = null)
+    {
+        LastErrorCode = code;
+        LastError = message;
+        FireEvent(OnError, new TcpErrorEventArgs(code, message, ex));
+    }
+
+    private void FireEvent<T>(EventHandler<T>? handler, T args) where T : EventArgs
+    {
+        if (handler == null) return;
+
+        if (TcpSettings.MarshalEventsToUIThread && _syncContext != null)
+        {
+            _syncContext.Post(_ => handler(this, args), null);
+        }
+        else
+        {
+            handler(this, args);
+        }
+    }
+
+    private void ThrowIfDisposed()
+    {
+        if (_disposed) throw new ObjectDisposedException(GetType().FullName);
+    }
+
+    public new void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (_disposed) return;
+        if (disposing)
+        {
+            Shutdown();
+        }
         _disposed = true;
     }
 }
