@@ -698,7 +698,10 @@ namespace TcpWorks
         private async Task ExecuteWithHttpWebRequestAsync(CancellationToken ct)
         {
             var request = (HttpWebRequest)WebRequest.Create(URL);
+            // Interrupt and the timeout cancel the token; aborting is what ends a pending request.
+            using var abortOnCancel = ct.Register(request.Abort);
             request.Method = Method;
+            request.ProtocolVersion = Version.Parse(HTTPVersion);
             request.Timeout = Timeout;
             request.CookieContainer = _cookieContainer;
             request.AllowAutoRedirect = FollowRedirects == HttpFollowRedirects.Always;
@@ -731,6 +734,11 @@ namespace TcpWorks
             {
                 var credentials = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{User}:{Password}"));
                 request.Headers["Authorization"] = $"Basic {credentials}";
+            }
+            else if (!string.IsNullOrEmpty(User) && AuthScheme == HttpAuthSchemes.Digest)
+            {
+                // Digest needs the server's challenge, so the request answers it itself.
+                request.Credentials = new NetworkCredential(User, Password);
             }
 
             // Set custom headers
@@ -812,6 +820,7 @@ namespace TcpWorks
             using (response)
             {
                 StatusCode = (int)response.StatusCode;
+                SSLServerCert = request.ServicePoint.Certificate;
                 StatusLine = $"HTTP/{response.ProtocolVersion} {StatusCode} {response.StatusDescription}";
 
                 FireEvent(OnStatus, new HttpStatusEventArgs(StatusCode, StatusLine));
@@ -826,6 +835,11 @@ namespace TcpWorks
                     FireEvent(OnHeader, new HttpHeaderEventArgs(key, value ?? string.Empty));
                 }
                 TransferredHeaders = headerBuilder.ToString();
+
+                if (StatusCode >= 300 && StatusCode < 400 && ParsedHeaders.TryGetValue("Location", out var location))
+                {
+                    FireEvent(OnRedirect, new HttpRedirectEventArgs(location));
+                }
 
                 // Handle cookies
                 foreach (Cookie cookie in response.Cookies)
