@@ -234,6 +234,24 @@ public class SSLServerTests : IDisposable
     }
 
     [Fact]
+    public void Tls_EnablesOnlyMinimumTlsVersion()
+    {
+        _server.UseSSL = true;
+        _server.SSLCert = TestUtil.Certificate;
+        TcpSettings.MinimumTlsVersion = System.Security.Authentication.SslProtocols.Tls11;
+        try
+        {
+            using var client = Connect();
+            Assert.ThrowsAny<Exception>(() => TestUtil.TlsClient(client.GetStream()));
+            Assert.Equal(TcpErrorCodes.SSLHandshakeFailed, _errors.Take().ErrorCode);
+        }
+        finally
+        {
+            TcpSettings.MinimumTlsVersion = System.Security.Authentication.SslProtocols.Tls12;
+        }
+    }
+
+    [Fact]
     public void Tls_ClientCertificate_IsAcceptedOrRefusedByHandler()
     {
         _server.UseSSL = true;
