@@ -21,6 +21,7 @@ public class IPInfoTests
     public async Task ResolveName_AndAddress_OnLoopback()
     {
         var addresses = await _info.ResolveNameAsync("localhost");
+        Assert.Equal(0, _info.PendingRequests);
         Assert.Contains(addresses, a => a == "127.0.0.1" || a == "::1");
         var done = _completed.Take();
         Assert.Equal((_info.RequestId, 0), (done.RequestId, done.ErrorCode));
@@ -31,7 +32,6 @@ public class IPInfoTests
 
         _info.ResolveName("localhost");
         Assert.Equal(0, _completed.Take().ErrorCode);
-        Assert.Equal(0, _info.PendingRequests);
     }
 
     [Fact]
