@@ -1,5 +1,4 @@
 using System;
-using TcpWorks;
 
 namespace TcpWorks.Example;
 

@@ -92,7 +92,7 @@ public class TcpServerReadyToSendEventArgs : EventArgs
     }
 }
 /// <summary>
-/// Represents a single inbound TCP connection managed by TcpServer.
+/// Represents a single inbound TCP connection managed by TcpSSLServer.
 /// </summary>
 public class TcpConnection : IDisposable
 {
@@ -150,7 +150,7 @@ public class TcpConnection : IDisposable
     public DateTime LastActivityTime { get; internal set; }
     /// <summary>Per-connection timeout.</summary>
     public int Timeout { get; set; }
-    // Data callbacks set by TcpServer
+    // Data callbacks set by TcpSSLServer
     internal Action<string, byte[], bool>? OnDataReceived;
     internal Action<string, int, string>? OnDisconnected;
     internal Action<string, int, string>? OnError;
