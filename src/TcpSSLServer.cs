@@ -102,13 +102,14 @@ public class TcpConnection : IDisposable
     private CancellationTokenSource? _readCts;
     private bool _disposed;
     private readonly StringBuilder _lineBuffer = new();
+    // Keeps the bytes of a character split across two reads until the rest arrives.
+    private readonly Decoder _decoder = System.Text.Encoding.UTF8.GetDecoder();
     private int _recordLength;
     private bool _acceptData = true;
     /// <summary>
-    /// ISO-8859-1 maps each character to one byte; it is used only by TextToSend, while received
-    /// lines are decoded as UTF-8.
+    /// UTF-8, used by TextToSend, as received lines are decoded.
     /// </summary>
-    private System.Text.Encoding _encoding = System.Text.Encoding.GetEncoding("ISO-8859-1");
+    private System.Text.Encoding _encoding = System.Text.Encoding.UTF8;
     /// <summary>Server-assigned connection identifier.</summary>
     public string ConnectionId { get; }
     /// <summary>Remote endpoint address.</summary>
@@ -205,14 +206,16 @@ public class TcpConnection : IDisposable
                 }
                 catch (OperationCanceledException) { break; }
                 catch (IOException) { break; }
+                catch (ObjectDisposedException) { break; }
 
                 if (bytesRead == 0) break; // Remote closed connection
 
                 LastActivityTime = DateTime.UtcNow;
 
-                // While paused, the bytes are still read off the socket and dropped, not held for
-                // later.
-                if (_acceptData)
+                // While paused, the bytes already read wait here and no more are read, so the rest
+                // wait in the socket until ProcessData.
+                while (!_acceptData && !ct.IsCancellationRequested) await Task.Delay(10);
+                if (!ct.IsCancellationRequested)
                 {
                     var data = new byte[bytesRead];
                     Array.Copy(buffer, data, bytesRead);
@@ -243,7 +246,7 @@ public class TcpConnection : IDisposable
         }
         catch (Exception ex)
         {
-            OnError?.Invoke(ConnectionId, 5, $"Read error: {ex.Message}");
+            OnError?.Invoke(ConnectionId, TcpErrorCodes.ReadError, $"Read error: {ex.Message}");
         }
         finally
         {
@@ -255,19 +258,8 @@ public class TcpConnection : IDisposable
     }
     private void ProcessLineData(byte[] data)
     {
-        // Each chunk is decoded on its own, so a multi-byte UTF-8 character split across two reads
-        // turns into replacement characters.
-        var text = System.Text.Encoding.UTF8.GetString(data);
-        _lineBuffer.Append(text);
-
-        // Flush buffer as partial record if it has grown beyond MaxLineLength
-        if (_lineBuffer.Length > MaxLineLength && !string.IsNullOrEmpty(EOL))
-        {
-            var partial = _lineBuffer.ToString();
-            _lineBuffer.Clear();
-            OnDataReceived?.Invoke(ConnectionId, System.Text.Encoding.UTF8.GetBytes(partial), false);
-            return;
-        }
+        var text = new char[System.Text.Encoding.UTF8.GetMaxCharCount(data.Length)];
+        _lineBuffer.Append(text, 0, _decoder.GetChars(data, 0, data.Length, text, 0));
 
         // In SingleLineMode, lines always end with CrLf
         var firstEol = SingleLineMode ? "\r\n" : EOL;
@@ -284,6 +276,14 @@ public class TcpConnection : IDisposable
         }
         _lineBuffer.Clear();
         _lineBuffer.Append(contents);
+
+        // Flush buffer as partial record if it has grown beyond MaxLineLength
+        if (_lineBuffer.Length > MaxLineLength && !string.IsNullOrEmpty(EOL))
+        {
+            var partial = _lineBuffer.ToString();
+            _lineBuffer.Clear();
+            OnDataReceived?.Invoke(ConnectionId, System.Text.Encoding.UTF8.GetBytes(partial), false);
+        }
     }
     /// <summary>Send data to this connection.</summary>
     public async Task SendAsync(byte[] data)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace TcpWorks.Tests;
@@ -82,9 +83,13 @@ public class SSLServerTests : IDisposable
         Assert.Equal("one", NextText());
         Write(stream, "o\r\n");
         Assert.Equal("two", NextText());
+        stream.WriteByte(0xC3);
+        Thread.Sleep(100);
+        stream.Write(new byte[] { 0xA9, 13, 10 }, 0, 3);
+        Assert.Equal("\u00e9", NextText());
 
-        _server.SendText(_id, "hi\r\n");
-        Assert.Equal("hi\r\n", Read(stream, 4));
+        _server.SendText(_id, "h\u00e9\r\n");
+        Assert.Equal("h\u00e9\r\n", Read(stream, 5));
         _server.Send(_id, new byte[] { 65 });
         Assert.Equal("A", Read(stream, 1));
     }
@@ -95,9 +100,9 @@ public class SSLServerTests : IDisposable
         _configure = c => { c.EOL = "|"; c.MaxLineLength = 5; };
         using var client = ConnectAndWait();
         var stream = client.GetStream();
-        Write(stream, "a|b|");
-        Assert.Equal("a", NextText());
-        Assert.Equal("b", NextText());
+        Write(stream, "one|two|");
+        Assert.Equal("one", NextText());
+        Assert.Equal("two", NextText());
         Write(stream, "abcdefgh");
         Assert.Equal("abcdefgh", NextText(eol: false));
 
@@ -145,16 +150,14 @@ public class SSLServerTests : IDisposable
     }
 
     [Fact]
-    public void PauseData_DropsInput_UntilProcessData()
+    public void PauseData_HoldsInput_UntilProcessData()
     {
         using var client = ConnectAndWait();
-        var stream = client.GetStream();
         _server.Connections[_id].PauseData();
-        Write(stream, "lost\r\n");
+        Write(client.GetStream(), "held\r\n");
         Assert.True(_data.IsEmpty(500));
         _server.Connections[_id].ProcessData();
-        Write(stream, "kept\r\n");
-        Assert.Equal("kept", NextText());
+        Assert.Equal("held", NextText());
     }
 
     [Fact]
@@ -231,6 +234,8 @@ public class SSLServerTests : IDisposable
         Assert.Equal("secret", NextText());
         _server.SendText(_id, "ok");
         Assert.Equal("ok", Read(tls, 2));
+        _server.Disconnect(_id);
+        Assert.True(_errors.IsEmpty());
     }
 
     [Fact]
