@@ -505,7 +505,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
             keyGenerator.Init(new KeyGenerationParameters(random, CertKeyLength));
             var keyPair = keyGenerator.GenerateKeyPair();
 
-            var name = new X509Name(subject);
+            var name = new X509Name(true, subject);
             var generator = new X509V3CertificateGenerator();
             generator.SetSerialNumber(BigInteger.ValueOf(serialNumber));
             generator.SetIssuerDN(name);

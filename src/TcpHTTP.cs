@@ -676,7 +676,9 @@ namespace TcpWorks
             {
                 await ExecuteWithHttpWebRequestAsync(_cts.Token);
             }
-            catch (OperationCanceledException)
+            // The aborted or timed-out request ends in a WebException, so the token and its status
+            // tell a cancel or timeout.
+            catch (Exception ex) when (_cts.IsCancellationRequested || ex is WebException { Status: WebExceptionStatus.Timeout })
             {
                 SetError(1, "Request was cancelled or timed out");
             }
@@ -695,9 +697,9 @@ namespace TcpWorks
         /// <summary>
         /// Execute request using HttpWebRequest (.NET 4.8 compatible)
         /// </summary>
-        private async Task ExecuteWithHttpWebRequestAsync(CancellationToken ct)
+        private async Task ExecuteWithHttpWebRequestAsync(CancellationToken ct, string? url = null)
         {
-            var request = (HttpWebRequest)WebRequest.Create(URL);
+            var request = (HttpWebRequest)WebRequest.Create(url ?? URL);
             // Interrupt and the timeout cancel the token; aborting is what ends a pending request.
             using var abortOnCancel = ct.Register(request.Abort);
             request.Method = Method;
@@ -745,6 +747,12 @@ namespace TcpWorks
             foreach (var header in _headers)
             {
                 request.Headers[header.Key] = header.Value;
+            }
+
+            // Each "Name: value" line of OtherHeaders is one header
+            foreach (var line in OtherHeaders.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                request.Headers.Add(line);
             }
 
             // Set proxy
@@ -819,6 +827,16 @@ namespace TcpWorks
 
             using (response)
             {
+                // SameScheme follows a redirect that keeps the request's scheme, as Always does;
+                // any other is reported through OnRedirect below.
+                var target = response.Headers["Location"] is string next ? new Uri(request.RequestUri, next) : null;
+                if (FollowRedirects == HttpFollowRedirects.SameScheme && (int)response.StatusCode / 100 == 3
+                    && target?.Scheme == request.RequestUri.Scheme)
+                {
+                    await ExecuteWithHttpWebRequestAsync(ct, target.AbsoluteUri);
+                    return;
+                }
+
                 StatusCode = (int)response.StatusCode;
                 SSLServerCert = request.ServicePoint.Certificate;
                 StatusLine = $"HTTP/{response.ProtocolVersion} {StatusCode} {response.StatusDescription}";

@@ -35,11 +35,12 @@ public class CertMgrTests : IDisposable
     {
         _mgr.Config("CERTKEYLENGTH", "1024");
         _mgr.Config("CERTVALIDITYDAYS", "10");
-        _mgr.CreateCertificate("CN=" + _subject, 42);
+        var dn = "CN=" + _subject + ", O=TW, C=DE";
+        _mgr.CreateCertificate(dn, 42);
 
         Assert.Equal(0, _mgr.LastErrorCode);
         var cert = _mgr.Cert!;
-        Assert.Equal(("CN=" + _subject, "CN=" + _subject, "2A"), (cert.Subject, cert.Issuer, cert.SerialNumber));
+        Assert.Equal((dn, dn, "2A"), (cert.Subject, cert.Issuer, cert.SerialNumber));
         Assert.True(cert.HasPrivateKey);
         Assert.Equal(1024, _mgr.CertInfo!.KeyLength);
         Assert.Equal("sha256RSA", cert.SignatureAlgorithm.FriendlyName);

@@ -37,7 +37,7 @@ public class HTTPTests : IDisposable
         _http.Dispose();
     }
 
-    /// <summary>Answers by path: /redirect, /gzip, /cookie; anything else echoes the method and body.</summary>
+    /// <summary>Answers by path: /redirect (?https to change scheme), /gzip, /cookie; anything else echoes the method and body.</summary>
     private async Task ServeAsync()
     {
         while (_listener.IsListening)
@@ -53,7 +53,7 @@ public class HTTPTests : IDisposable
             {
                 case "/redirect":
                     response.StatusCode = 302;
-                    response.RedirectLocation = _url + "target";
+                    response.RedirectLocation = (context.Request.Url.Query == "?https" ? "https" + _url.Substring(4) : _url) + "target";
                     break;
                 case "/gzip":
                     var packed = new MemoryStream();
@@ -135,11 +135,13 @@ public class HTTPTests : IDisposable
         _http.ContentType = "application/x-test";
         _http.HTTPVersion = "1.0";
         _http.AddHeader("X-Extra", "yes");
+        _http.OtherHeaders = "X-One: 1\r\nX-Two: 2";
         _http.Post(_url, "x");
         var headers = _request!.Headers;
         Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:pw")), headers["Authorization"]);
         Assert.Equal(("text/plain", "http://referer/", "agent/1"), (headers["Accept"], headers["Referer"], headers["User-Agent"]));
         Assert.Equal(("application/x-test", "yes", "1.0"), (headers["Content-Type"], headers["X-Extra"], _request.ProtocolVersion.ToString()));
+        Assert.Equal(("1", "2"), (headers["X-One"], headers["X-Two"]));
 
         _http.Authorization = "Bearer token";
         _http.ResetHeaders();
@@ -260,6 +262,12 @@ public class HTTPTests : IDisposable
         _http.FollowRedirects = HttpFollowRedirects.Always;
         Assert.Equal("GET:", _http.Get(_url + "redirect"));
         Assert.Equal((200, 1), (_http.StatusCode, redirects.Count));
+
+        _http.FollowRedirects = HttpFollowRedirects.SameScheme;
+        Assert.Equal("GET:", _http.Get(_url + "redirect"));
+        Assert.Equal((200, 1), (_http.StatusCode, redirects.Count));
+        _http.Get(_url + "redirect?https");
+        Assert.Equal((302, "https" + _url.Substring(4) + "target"), (_http.StatusCode, redirects[1]));
     }
 
     [Fact]
@@ -272,14 +280,14 @@ public class HTTPTests : IDisposable
         int silent = RawPeer(client => Thread.Sleep(20000));
         _http.Timeout = 500;
         _http.Get($"http://127.0.0.1:{silent}/");
-        Assert.Equal(2, _events.Count);
+        Assert.Equal(("error 1", "Request was cancelled or timed out"), (_events[1], _http.LastError));
 
         _http.Timeout = 60000;
         var pending = _http.GetAsync($"http://127.0.0.1:{silent}/");
         Thread.Sleep(300);
         _http.Interrupt();
         Assert.True(pending.Wait(5000));
-        Assert.Equal(3, _events.Count);
+        Assert.Equal("error 1", _events[2]);
     }
 
     [Fact]
