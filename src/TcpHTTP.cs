@@ -519,7 +519,7 @@ namespace TcpWorks
         /// </summary>
         public string Get(string url)
         {
-            return GetAsync(url).GetAwaiter().GetResult();
+            return Task.Run(() => GetAsync(url)).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -538,7 +538,7 @@ namespace TcpWorks
         /// </summary>
         public string Post(string url, string data)
         {
-            return PostAsync(url, data).GetAwaiter().GetResult();
+            return Task.Run(() => PostAsync(url, data)).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -558,7 +558,7 @@ namespace TcpWorks
         /// </summary>
         public string Put(string url, string data)
         {
-            return PutAsync(url, data).GetAwaiter().GetResult();
+            return Task.Run(() => PutAsync(url, data)).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -578,7 +578,7 @@ namespace TcpWorks
         /// </summary>
         public string Delete(string url)
         {
-            return DeleteAsync(url).GetAwaiter().GetResult();
+            return Task.Run(() => DeleteAsync(url)).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -597,7 +597,7 @@ namespace TcpWorks
         /// </summary>
         public void Head(string url)
         {
-            HeadAsync(url).GetAwaiter().GetResult();
+            Task.Run(() => HeadAsync(url)).GetAwaiter().GetResult();
         }
 
         /// <summary>

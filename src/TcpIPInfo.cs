@@ -470,7 +470,7 @@ public class TcpIPInfo : ITcpComponent, IDisposable
     public (bool success, long roundtripTime) Ping(string host, int timeout = 5000)
     {
         // Blocks the calling thread until the ping completes or times out.
-        return PingAsync(host, timeout).GetAwaiter().GetResult();
+        return Task.Run(() => PingAsync(host, timeout)).GetAwaiter().GetResult();
     }
 
     private void SetError(int code, string message, Exception? ex = null)

@@ -468,7 +468,7 @@ public class TcpSSLServer : Component, ITcpComponent
 
     public void Send(string connectionId, byte[] data)
     {
-        SendAsync(connectionId, data).GetAwaiter().GetResult();
+        Task.Run(() => SendAsync(connectionId, data)).GetAwaiter().GetResult();
     }
 
     public async Task SendTextAsync(string connectionId, string text)
@@ -480,7 +480,7 @@ public class TcpSSLServer : Component, ITcpComponent
 
     public void SendText(string connectionId, string text)
     {
-        SendTextAsync(connectionId, text).GetAwaiter().GetResult();
+        Task.Run(() => SendTextAsync(connectionId, text)).GetAwaiter().GetResult();
     }
 
     private TcpConnection GetConnectionOrThrow(string connectionId)
@@ -521,9 +521,8 @@ public class TcpSSLServer : Component, ITcpComponent
     {
         var remote = (IPEndPoint)client.Client.RemoteEndPoint;
         var request = new TcpConnectionRequestEventArgs(remote.Address.ToString(), remote.Port);
-        FireEvent(OnConnectionRequest, request);
+        FireEvent(OnConnectionRequest, request, wait: true);
 
-        // The handler's answer is read at once, so it counts only when events are raised inline.
         if (!request.Accept || (MaxConnections > 0 && _connections.Count >= MaxConnections))
         {
             client.Close();
@@ -540,7 +539,7 @@ public class TcpSSLServer : Component, ITcpComponent
                 await connection.StartSslAsync(SSLCert, SSLAuthenticateClients, (cert, chain, errors) =>
                 {
                     var auth = new TcpSSLClientAuthEventArgs(connectionId, cert!, errors);
-                    FireEvent(OnSSLClientAuthentication, auth);
+                    FireEvent(OnSSLClientAuthentication, auth, wait: true);
                     return auth.Accept;
                 });
             }
@@ -586,13 +585,15 @@ public class TcpSSLServer : Component, ITcpComponent
         FireEvent(OnError, new TcpErrorEventArgs(code, message, ex));
     }
 
-    private void FireEvent<T>(EventHandler<T>? handler, T args) where T : EventArgs
+    /// <summary>With wait, a marshalled handler runs before this returns, so its answer in args counts.</summary>
+    private void FireEvent<T>(EventHandler<T>? handler, T args, bool wait = false) where T : EventArgs
     {
         if (handler == null) return;
 
         if (TcpSettings.MarshalEventsToUIThread && _syncContext != null)
         {
-            _syncContext.Post(_ => handler(this, args), null);
+            if (wait) _syncContext.Send(_ => handler(this, args), null);
+            else _syncContext.Post(_ => handler(this, args), null);
         }
         else
         {

@@ -260,7 +260,7 @@ namespace TcpWorks
 
         public void Disconnect(string connectionId)
         {
-            DisconnectAsync(connectionId).GetAwaiter().GetResult();
+            Task.Run(() => DisconnectAsync(connectionId)).GetAwaiter().GetResult();
         }
 
         public async Task SendTextAsync(string connectionId, string text)
@@ -275,7 +275,7 @@ namespace TcpWorks
 
         public void SendText(string connectionId, string text)
         {
-            SendTextAsync(connectionId, text).GetAwaiter().GetResult();
+            Task.Run(() => SendTextAsync(connectionId, text)).GetAwaiter().GetResult();
         }
 
         public async Task SendBytesAsync(string connectionId, byte[] data)
@@ -290,7 +290,7 @@ namespace TcpWorks
 
         public void SendBytes(string connectionId, byte[] data)
         {
-            SendBytesAsync(connectionId, data).GetAwaiter().GetResult();
+            Task.Run(() => SendBytesAsync(connectionId, data)).GetAwaiter().GetResult();
         }
 
         public void Send(string connectionId, byte[] data) => SendBytes(connectionId, data);
@@ -308,7 +308,7 @@ namespace TcpWorks
 
         public void Ping(string connectionId)
         {
-            PingAsync(connectionId).GetAwaiter().GetResult();
+            Task.Run(() => PingAsync(connectionId)).GetAwaiter().GetResult();
         }
 
         public async Task BroadcastTextAsync(string text)
@@ -517,7 +517,7 @@ namespace TcpWorks
                 connection.ConnectionId, requestUri, host ?? string.Empty, origin ?? string.Empty,
                 subProto ?? string.Empty, request);
 
-            FireEvent(OnWebSocketOpenRequest, openArgs);
+            FireEvent(OnWebSocketOpenRequest, openArgs, wait: true);
 
             // Any status other than 101 set by an OnWebSocketOpenRequest handler rejects the
             // client; the response carries that status and the handler's extra headers.
@@ -592,15 +592,16 @@ namespace TcpWorks
             FireEvent(OnError, new TcpErrorEventArgs(code, message, ex));
         }
 
-        private void FireEvent<T>(EventHandler<T> handler, T args) where T : EventArgs
+        private void FireEvent<T>(EventHandler<T> handler, T args, bool wait = false) where T : EventArgs
         {
             if (handler == null) return;
 
             if (TcpSettings.MarshalEventsToUIThread && _syncContext != null)
             {
-                // With marshalling on and a captured context, handlers run later on that context,
-                // so args reach them after this method has returned.
-                _syncContext.Post(_ => handler(this, args), null);
+                // With marshalling on and a captured context, handlers run on that context; with
+                // wait, before this method returns, so their answer in args counts; else later.
+                if (wait) _syncContext.Send(_ => handler(this, args), null);
+                else _syncContext.Post(_ => handler(this, args), null);
             }
             else
             {

@@ -172,6 +172,33 @@ public class SSLServerTests : IDisposable
     }
 
     [Fact]
+    public void OnUIThread_RefusalHolds_AndSyncSendReturns()
+    {
+        var ui = new UIThreadContext();
+        TcpSettings.SynchronizationContext = ui;
+        TcpSettings.MarshalEventsToUIThread = true;
+        try
+        {
+            using var server = new TcpSSLServer { LocalHost = "127.0.0.1", LocalPort = _server.LocalPort };
+            var refuse = true;
+            server.OnConnectionRequest += (s, e) => { e.Accept = !refuse; refuse = false; };
+            server.OnDataIn += (s, e) => server.SendText(e.ConnectionId, e.Text);
+            ui.Send(_ => server.StartListening(), null);
+            using (var refused = new TcpClient("127.0.0.1", server.LocalPort) { ReceiveTimeout = 10000 })
+                Assert.Equal(-1, refused.GetStream().ReadByte());
+
+            using var client = new TcpClient("127.0.0.1", server.LocalPort) { ReceiveTimeout = 10000 };
+            Write(client.GetStream(), "one\r\ntwo\r\n");
+            Assert.Equal("onetwo", Read(client.GetStream(), 6));
+        }
+        finally
+        {
+            TcpSettings.SynchronizationContext = null;
+            TcpSettings.MarshalEventsToUIThread = false;
+        }
+    }
+
+    [Fact]
     public void MaxConnections_ClosesExtraClients()
     {
         Assert.Equal("1", _server.Config("MAXCONNECTIONS", "1"));

@@ -56,3 +56,31 @@ sealed class Inbox<T>
     }
     public bool IsEmpty(int waitMs = 300) => !_items.TryTake(out _, waitMs);
 }
+
+/// <summary>A form's UI thread in small: one thread runs what is posted to it, in order.</summary>
+sealed class UIThreadContext : System.Threading.SynchronizationContext
+{
+    private readonly BlockingCollection<Action> _queue = new();
+    private readonly System.Threading.Thread _thread;
+
+    public UIThreadContext()
+    {
+        _thread = new System.Threading.Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var action in _queue.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
+        _thread.Start();
+    }
+
+    public override void Post(System.Threading.SendOrPostCallback d, object? state) => _queue.Add(() => d(state));
+
+    /// <summary>Runs inline on its own thread; from another, waits until its thread has run it.</summary>
+    public override void Send(System.Threading.SendOrPostCallback d, object? state)
+    {
+        if (System.Threading.Thread.CurrentThread == _thread) { d(state); return; }
+        using var done = new System.Threading.ManualResetEventSlim();
+        Post(_ => { d(state); done.Set(); }, null);
+        done.Wait();
+    }
+}
