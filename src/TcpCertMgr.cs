@@ -8,6 +8,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -92,7 +93,11 @@ public class CertInfo
             ExpirationDate = cert.NotAfter,
             HasPrivateKey = cert.HasPrivateKey,
             PublicKeyAlgorithm = cert.PublicKey.Oid.FriendlyName ?? "Unknown",
-            KeyLength = cert.PublicKey.Key?.KeySize ?? 0
+            // The legacy Key accessor decodes only RSA and DSA keys; an elliptic-curve key's size
+            // is the bit length of its curve's order.
+            KeyLength = cert.PublicKey.Oid.Value == "1.2.840.10045.2.1"
+                ? ((ECPublicKeyParameters)DotNetUtilities.FromX509Certificate(cert).GetPublicKey()).Parameters.N.BitLength
+                : cert.PublicKey.Key?.KeySize ?? 0
         };
     }
 }
@@ -587,10 +592,10 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         try
         {
             using var chain = new X509Chain();
-            // Revocation is not checked and an unknown root is allowed, so a self-signed chain can
-            // return true.
-            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+            // Revocation is checked and the root must be trusted, so a self-signed certificate
+            // passes only once it is in a trusted root store.
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
+            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
 
             return chain.Build(Cert);
         }

@@ -3,6 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace TcpWorks.Tests;
@@ -21,11 +26,14 @@ public class CertMgrTests : IDisposable
 
     public void Dispose()
     {
-        // Removes whatever a failed test left in the CurrentUser store.
-        using var store = new X509Store("MY", StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        foreach (var cert in store.Certificates.Find(X509FindType.FindBySubjectName, _subject, false))
-            store.Remove(cert);
+        // Removes whatever a failed test left in the CurrentUser stores.
+        foreach (var name in new[] { "MY", "Root" })
+        {
+            using var store = new X509Store(name, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            foreach (var cert in store.Certificates.Find(X509FindType.FindBySubjectName, _subject, false))
+                store.Remove(cert);
+        }
         Directory.Delete(_dir, true);
         _mgr.Dispose();
     }
@@ -133,11 +141,32 @@ public class CertMgrTests : IDisposable
     public void Checks_OnValidExpiredAndMissingCertificate()
     {
         _mgr.CreateCertificate("CN=" + _subject);
-        Assert.True(_mgr.VerifyCertificate());
         Assert.True(_mgr.IsValid());
         Assert.False(_mgr.IsExpired());
         Assert.Equal(364, _mgr.DaysUntilExpiration());
         Assert.Equal("CN=" + _subject, _mgr.CertInfo!.Subject);
+
+        // A self-signed certificate verifies only once it is a trusted root.
+        Assert.False(_mgr.VerifyCertificate());
+        _mgr.CertStore = "Root";
+        _mgr.ImportCertificate(_mgr.Cert!.RawData);
+        Assert.True(_mgr.VerifyCertificate());
+        _mgr.DeleteCertificate();
+
+        var keys = GeneratorUtilities.GetKeyPairGenerator("EC");
+        keys.Init(new KeyGenerationParameters(new SecureRandom(), 256));
+        var keyPair = keys.GenerateKeyPair();
+        var generator = new X509V3CertificateGenerator();
+        generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.One);
+        generator.SetIssuerDN(new X509Name("CN=ec"));
+        generator.SetSubjectDN(new X509Name("CN=ec"));
+        generator.SetNotBefore(DateTime.UtcNow);
+        generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+        generator.SetPublicKey(keyPair.Public);
+        var ecFile = Path.Combine(_dir, "ec.cer");
+        File.WriteAllBytes(ecFile, generator.Generate(new Asn1SignatureFactory("SHA256WITHECDSA", keyPair.Private)).GetEncoded());
+        _mgr.ReadCertificate(ecFile);
+        Assert.Equal(256, _mgr.CertInfo!.KeyLength);
 
         _mgr.GenerateCertificate("CN=" + _subject, -2);
         Assert.True(_mgr.IsExpired());
