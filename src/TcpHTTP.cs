@@ -668,6 +668,7 @@ namespace TcpWorks
             TransferredHeaders = string.Empty;
             ParsedHeaders.Clear();
 
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
             if (Timeout > 0)
                 _cts.CancelAfter(Timeout);
@@ -781,7 +782,8 @@ namespace TcpWorks
             {
                 byte[] contentData;
 
-                if (PostDataB != null && PostDataB.Length > 0)
+                // Data passed to Post or Put wins over PostDataB left from an earlier request.
+                if (string.IsNullOrEmpty(PostData) && PostDataB != null && PostDataB.Length > 0)
                 {
                     contentData = PostDataB;
                 }
@@ -944,6 +946,7 @@ namespace TcpWorks
             }
 
             _disposed = true;
+            base.Dispose(disposing);
         }
 
         #endregion
