@@ -18,10 +18,11 @@ public class TcpIPInfo : ITcpComponent, IDisposable
 
     // Request ID management
     private int _requestIdCounter;
+    private int _pendingRequests;
 
     // Properties
     public int RequestId { get; private set; }
-    public int PendingRequests { get; private set; }
+    public int PendingRequests => _pendingRequests;
 
     // Host properties
     public string HostName { get; private set; } = string.Empty;
@@ -124,7 +125,7 @@ public class TcpIPInfo : ITcpComponent, IDisposable
         OtherAddresses = Array.Empty<string>();
         HostAliases = Array.Empty<string>();
         RequestId = 0;
-        PendingRequests = 0;
+        _pendingRequests = 0;
         // Set before RefreshAdapters so the refresh can lower it to -1 when the rebuilt list is
         // empty.
         _adapterIndex = 0;
@@ -153,9 +154,9 @@ public class TcpIPInfo : ITcpComponent, IDisposable
         
         // Each call takes the next id, so RequestId reflects the most recently started request,
         // not the one that finished last; match completions by the id in the event args.
-        var requestId = ++_requestIdCounter;
+        var requestId = Interlocked.Increment(ref _requestIdCounter);
         RequestId = requestId;
-        PendingRequests++;
+        Interlocked.Increment(ref _pendingRequests);
         
         try
         {
@@ -187,7 +188,7 @@ public class TcpIPInfo : ITcpComponent, IDisposable
         {
             // Runs on success and failure alike, so PendingRequests returns to its prior value
             // once the lookup ends.
-            PendingRequests--;
+            Interlocked.Decrement(ref _pendingRequests);
         }
     }
 
@@ -207,9 +208,9 @@ public class TcpIPInfo : ITcpComponent, IDisposable
     {
         ThrowIfDisposed();
         
-        var requestId = ++_requestIdCounter;
+        var requestId = Interlocked.Increment(ref _requestIdCounter);
         RequestId = requestId;
-        PendingRequests++;
+        Interlocked.Increment(ref _pendingRequests);
         
         try
         {
@@ -235,7 +236,7 @@ public class TcpIPInfo : ITcpComponent, IDisposable
         }
         finally
         {
-            PendingRequests--;
+            Interlocked.Decrement(ref _pendingRequests);
         }
     }
 
