@@ -620,5 +620,6 @@ public class TcpSSLServer : Component, ITcpComponent
             Shutdown();
         }
         _disposed = true;
+        base.Dispose(disposing);
     }
 }

@@ -425,6 +425,7 @@ namespace TcpWorks
             catch (Exception ex)
             {
                 SetError(2, $"WebSocket setup error: {ex.Message}");
+                _connections.TryRemove(connectionId, out _);
                 connection.Dispose();
             }
         }
@@ -525,7 +526,7 @@ namespace TcpWorks
             {
                 // Send rejection response
                 string rejection = $"HTTP/1.1 {openArgs.StatusCode} Rejected\r\n" +
-                                   openArgs.ResponseHeaders + "\r\n" +
+                                   (string.IsNullOrEmpty(openArgs.ResponseHeaders) ? "" : openArgs.ResponseHeaders + "\r\n") +
                                    "\r\n";
                 byte[] rejBytes = Encoding.ASCII.GetBytes(rejection);
                 await GetStreamFor(connection).WriteAsync(rejBytes, 0, rejBytes.Length);
@@ -629,6 +630,7 @@ namespace TcpWorks
                 Shutdown();
             }
             _disposed = true;
+            base.Dispose(disposing);
         }
     }
 }

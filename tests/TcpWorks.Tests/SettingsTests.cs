@@ -49,4 +49,34 @@ public class SettingsTests
             TcpSettings.MarshalEventsToUIThread = false;
         }
     }
+
+    [Fact]
+    public void OnUIThread_SyncGetAndPingReturn_AndOpenRequestRefusalHolds()
+    {
+        var ui = new UIThreadContext();
+        TcpSettings.SynchronizationContext = ui;
+        TcpSettings.MarshalEventsToUIThread = true;
+        try
+        {
+            using var done = new ManualResetEventSlim();
+            ui.Post(_ =>
+            {
+                new TcpHTTP().Get($"http://127.0.0.1:{TestUtil.FreePort()}/");
+                new TcpIPInfo().Ping("127.0.0.1");
+                done.Set();
+            }, null);
+            Assert.True(done.Wait(10000));
+
+            using var server = new TcpWSServer { LocalHost = "127.0.0.1", LocalPort = TestUtil.FreePort() };
+            server.OnWebSocketOpenRequest += (s, e) => e.StatusCode = 403;
+            server.StartListening();
+            using var client = new WsClient(server.LocalPort);
+            Assert.StartsWith("HTTP/1.1 403", client.Handshake());
+        }
+        finally
+        {
+            TcpSettings.SynchronizationContext = null;
+            TcpSettings.MarshalEventsToUIThread = false;
+        }
+    }
 }
