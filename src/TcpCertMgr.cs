@@ -204,7 +204,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(148, $"Failed to list certificates: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertStoreError, $"Failed to list certificates: {ex.Message}", ex);
         }
     }
     /// <summary>
@@ -246,7 +246,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(148, $"Failed to get certificates: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertStoreError, $"Failed to get certificates: {ex.Message}", ex);
         }
 
         return certs;
@@ -277,7 +277,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(145, $"Failed to find certificate: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertNotFound, $"Failed to find certificate: {ex.Message}", ex);
         }
 
         return null;
@@ -311,7 +311,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(145, $"Failed to find by subject: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertNotFound, $"Failed to find by subject: {ex.Message}", ex);
         }
 
         return certs;
@@ -341,7 +341,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(145, $"Failed to find by subject DN: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertNotFound, $"Failed to find by subject DN: {ex.Message}", ex);
         }
 
         return certs;
@@ -375,7 +375,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(149, $"Failed to import certificate: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertImportFailed, $"Failed to import certificate: {ex.Message}", ex);
         }
     }
     public void ImportCertificate(byte[] data, string password = "")
@@ -401,7 +401,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(149, $"Failed to import certificate: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertImportFailed, $"Failed to import certificate: {ex.Message}", ex);
         }
     }
     /// <summary>
@@ -413,7 +413,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         ThrowIfDisposed();
         if (Cert is null)
         {
-            SetError(144, "No certificate selected", null);
+            SetError(TcpErrorCodes.NoCertificateSelected, "No certificate selected", null);
             return;
         }
 
@@ -456,7 +456,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(150, $"Failed to export certificate: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertExportFailed, $"Failed to export certificate: {ex.Message}", ex);
         }
     }
     /// <summary>
@@ -486,7 +486,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(146, $"Failed to read certificate: {ex.Message}", ex);
+            SetError(TcpErrorCodes.InvalidCertificate, $"Failed to read certificate: {ex.Message}", ex);
         }
     }
     public void SaveCertificate(string fileName)
@@ -530,7 +530,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(151, $"Failed to create certificate: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertCreateFailed, $"Failed to create certificate: {ex.Message}", ex);
         }
     }
     /// <summary>
@@ -546,7 +546,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         ThrowIfDisposed();
         if (Cert is null)
         {
-            SetError(144, "No certificate selected", null);
+            SetError(TcpErrorCodes.NoCertificateSelected, "No certificate selected", null);
             return;
         }
 
@@ -566,7 +566,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(152, $"Failed to delete certificate: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertDeleteFailed, $"Failed to delete certificate: {ex.Message}", ex);
         }
     }
     /// <summary>
@@ -586,7 +586,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         ThrowIfDisposed();
         if (Cert is null)
         {
-            SetError(144, "No certificate selected", null);
+            SetError(TcpErrorCodes.NoCertificateSelected, "No certificate selected", null);
             return false;
         }
         try
@@ -601,7 +601,7 @@ public class TcpCertMgr : ITcpComponent, IDisposable
         }
         catch (Exception ex)
         {
-            SetError(142, $"Certificate verification failed: {ex.Message}", ex);
+            SetError(TcpErrorCodes.CertVerificationFailed, $"Certificate verification failed: {ex.Message}", ex);
             return false;
         }
     }
