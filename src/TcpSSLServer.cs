@@ -262,16 +262,16 @@ public class TcpConnection : IDisposable
         _lineBuffer.Append(text, 0, _decoder.GetChars(data, 0, data.Length, text, 0));
 
         // In SingleLineMode, lines always end with CrLf
-        var firstEol = SingleLineMode ? "\r\n" : EOL;
+        var lineEnd = SingleLineMode ? "\r\n" : EOL;
         var contents = _lineBuffer.ToString();
-        while (!string.IsNullOrEmpty(firstEol))
+        while (!string.IsNullOrEmpty(lineEnd))
         {
-            var idx = contents.IndexOf(firstEol, StringComparison.Ordinal);
+            var idx = contents.IndexOf(lineEnd, StringComparison.Ordinal);
             if (idx < 0) break;
             var line = contents.Substring(0, idx);
             // Consumes each line and its terminator; what is left after the last terminator is
             // kept for the next read.
-            contents = contents.Substring(idx + firstEol.Length);
+            contents = contents.Substring(idx + lineEnd.Length);
             OnDataReceived?.Invoke(ConnectionId, System.Text.Encoding.UTF8.GetBytes(line), true);
         }
         _lineBuffer.Clear();
