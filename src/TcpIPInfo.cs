@@ -308,10 +308,10 @@ public class TcpIPInfo : ITcpComponent, IDisposable
                 };
 
                 // Get MAC address
-                var macBytes = ni.GetPhysicalAddress();
-                if (macBytes != null)
+                var macAddress = ni.GetPhysicalAddress();
+                if (macAddress != null)
                 {
-                    var bytes = macBytes.GetAddressBytes();
+                    var bytes = macAddress.GetAddressBytes();
                     if (bytes.Length > 0)
                     {
                         // Six bytes give a form like "00:1A:2B:3C:4D:5E"; adapters with no
